@@ -1,0 +1,17 @@
+namespace CalroZo
+{
+    /// <summary>
+    /// Implicit values 0 to 7 follow declaration order.
+    /// </summary>
+    public enum BtnKind
+    {
+        Primary,
+        Secondary,
+        Ghost,
+        Danger,
+        DangerGhost,
+        Glass,
+        Dark,
+        Soft
+    }
+}

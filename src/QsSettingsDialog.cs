@@ -1,0 +1,124 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace CalroZo
+{
+    public class QsSettingsDialog : ModernDialog
+    {
+        private readonly Settings cfg;
+        private readonly bool agent;
+        private readonly RelayClient relay;
+        public Action OnElevate, OnUninstall;
+
+        private readonly Btn bPw, bPwOff;
+        private readonly Btn bFirm, bFirmChange;
+        private bool firmLocked;
+        private readonly Field inFirm;
+        private readonly Toggle tgBoot;
+        /// <summary>
+        /// These match the Y positions written as literals in OnPaint, so the two must change
+        /// together.
+        /// </summary>
+        private const int RowPw = 112, RowFirm = 240, RowBoot = 392;
+        private string firmMsg; private bool firmBad; private bool waitingFirm;
+        private Action firmHandler;
+
+        private void SyncFirmUi()
+        {
+            inFirm.Visible = bFirm.Visible = !firmLocked;
+            bFirmChange.Visible = firmLocked; if (firmLocked) inFirm.Box.Text = FmtFirm(relay.FirmActiveCode);
+            Invalidate();
+        }
+        /// <summary>
+        /// A six-character code is split for display, e.g. "123456" becomes "123 456"; other
+        /// lengths come back cleaned but unsplit.
+        /// </summary>
+        private static string FmtFirm(string c) { c = K.CleanId(c); return c.Length == 6 ? c.Substring(0, 3) + " " + c.Substring(3) : c; }
+        private void SaveFirm()
+        {
+            string v = K.CleanId(inFirm.Box.Text);
+            // Only an empty code (which removes it) or exactly six characters after CleanId are
+            // accepted; anything else stops here without saving.
+            if (v.Length != 0 && v.Length != 6) { firmMsg = "Firma kodu 6 haneli olmalı."; firmBad = true; Invalidate(); return; }
+            // A failure to persist is only logged, and the relay still receives the code below.
+            try { cfg.Firm = v; } catch (Exception ex) { Log.E("firma kaydet", ex); }
+            relay.SetFirm(v);
+            // Removing needs no server check, so waitingFirm stays unset.
+            if (v.Length == 0) { firmMsg = "Firma kodu kaldırıldı."; firmBad = false; Invalidate(); return; }
+            // waitingFirm stays true until OnFirmResult runs; while it is set, the message is
+            // drawn muted.
+            waitingFirm = true; firmMsg = relay.Online ? "Doğrulanıyor…" : "Kaydedildi; sunucuya bağlanınca doğrulanacak.";
+            firmBad = false; inFirm.Box.Text = FmtFirm(v); Invalidate();
+        }
+        private void OnFirmResult()
+        {
+            // The server result can arrive after the dialog is closed, so nothing is touched then.
+            if (IsDisposed) return;
+            // An error takes precedence; with no error and no active code, waiting ends but the
+            // code stays unlocked.
+            if (relay.FirmError != null) { firmMsg = "Bu firma kodu bulunamadı. Kodu destek firmanızdan öğrenebilirsiniz."; firmBad = true; }
+            else if (!string.IsNullOrEmpty(relay.FirmActiveCode))
+            {
+                firmMsg = null; firmBad = false; firmLocked = true;   // sunucu doğruladı
+            }
+            waitingFirm = false;
+            SyncFirmUi(); Invalidate();
+        }
+
+        private void SetPw()
+        {
+            using (var d = new PasswordDialog(cfg.UnattendedEnabled))
+            {
+                d.Text = "Bağlantı parolası";
+                if (d.ShowDialog(this) != DialogResult.OK) return;   // parola değişmedi/iptal
+                // Choosing removal passes null to clear the password.
+                try { cfg.SetUnattended(d.Remove ? null : d.Password); }
+                catch (Exception ex) { Log.E("parola", ex); Confirm.Info(this, "Kaydedilemedi", "Parola kaydedilemedi: " + ex.Message, true); }
+            }
+            // Also runs after a failed save, so the buttons show the stored state; cancelling
+            // returns before this.
+            Refresh2();
+        }
+        private void Refresh2() { bPw.Text = cfg.UnattendedEnabled ? "Parolayı değiştir" : "Parola belirle"; bPwOff.Visible = cfg.UnattendedEnabled; Invalidate(); }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            var g = e.Graphics; Theme.Hq(g);
+            int w = ClientSize.Width - 56;
+
+            Theme.TextIn(g, "Bağlantı parolası", Theme.S(10.5f), Theme.Text, new RectangleF(28, 112, w, 24), StringAlignment.Near, StringAlignment.Center, true);
+            Theme.TextWrap(g, cfg.UnattendedEnabled
+                ? "Parola tanımlı: destek uzmanı parolayı bilerek onayınızı beklemeden bağlanabilir. Parola bu bilgisayarda yalnız türetilmiş anahtar olarak saklanır."
+                : "Parola belirlerseniz destek uzmanı (örneğin siz bilgisayar başında değilken) onay beklemeden parolayla bağlanabilir.",
+                Theme.F(9), Theme.Muted, new RectangleF(28, 136, w, 40));
+
+            using (var p = new Pen(Theme.Line)) g.DrawLine(p, 28, 226, ClientSize.Width - 28, 226);
+
+            Theme.TextIn(g, "Destek firması kodu", Theme.S(10.5f), Theme.Text, new RectangleF(28, 240, w, 24), StringAlignment.Near, StringAlignment.Center, true);
+            Theme.TextWrap(g, "Destek aldığınız firmanın 6 haneli kodu. Kaydedince firmanın logosu görünür ve \"Destek iste\" talebiniz o firmaya gider.",
+                Theme.F(9), Theme.Muted, new RectangleF(28, 264, w, 38));
+            // Once locked, the verified company panel replaces any message line.
+            if (firmLocked)
+            {
+                var buz = new RectangleF(28, 304, w - 132, 46);
+                Theme.FillRound(g, buz, 12, Theme.OnlineSoft);
+                Theme.StrokeRound(g, buz, 12, Theme.Mix(Theme.Online, Color.White, 0.6f), 1f);
+                Icons.Draw(g, "check", new RectangleF(buz.X + 14, buz.Y + 13, 20, 20), Theme.Online, 2.2f);
+                Theme.TextIn(g, relay.FirmName ?? "", Theme.S(10.5f), Theme.Text, new RectangleF(buz.X + 44, buz.Y + 4, buz.Width - 54, 22), StringAlignment.Near, StringAlignment.Center, true);
+                Theme.TextIn(g, "Firma kodu " + FmtFirm(relay.FirmActiveCode), Theme.F(8.6f), Theme.Muted, new RectangleF(buz.X + 44, buz.Y + 24, buz.Width - 54, 18), StringAlignment.Near, StringAlignment.Center, true);
+            }
+            else if (!string.IsNullOrEmpty(firmMsg))
+                Theme.TextIn(g, firmMsg, Theme.S(9), firmBad ? Theme.Danger : (waitingFirm ? Theme.Muted : Theme.Online), new RectangleF(28, 354, w, 20), StringAlignment.Near, StringAlignment.Center, true);
+
+            using (var p = new Pen(Theme.Line)) g.DrawLine(p, 28, 378, ClientSize.Width - 28, 378);
+
+            Theme.TextIn(g, "Bilgisayar açılışında çalıştır", Theme.S(10.5f), Theme.Text, new RectangleF(28, 392, w - 60, 24), StringAlignment.Near, StringAlignment.Center, true);
+            Theme.TextWrap(g, agent
+                ? "Hızlı Destek hizmet olarak kurulu: yönetici izinleri etkin (UAC onay ekranı ve kurulum sihirbazları uzaktan yönetilebilir). Kapatırsanız bilgisayar açılınca kendiliğinden başlamaz."
+                : "Hızlı Destek hizmet olarak kurulur: bilgisayar açılınca hazır olur ve yönetici izinleri etkinleşir (UAC onay ekranı, kurulum sihirbazları). Bir kez Windows yönetici onayı istenir.",
+                Theme.F(9), Theme.Muted, new RectangleF(28, 420, w, 76));
+        }
+    }
+}
