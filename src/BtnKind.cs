@@ -1,7 +1,7 @@
 namespace CalroZo
 {
     /// <summary>
-    /// Implicit values 0 to 7 follow declaration order.
+    /// Implicit values 0 to 8 follow declaration order.
     /// </summary>
     public enum BtnKind
     {
@@ -12,6 +12,7 @@ namespace CalroZo
         DangerGhost,
         Glass,
         Dark,
-        Soft
+        Soft,
+        Link
     }
 }

@@ -130,7 +130,7 @@ namespace CalroZo
             if (relay.Online && !string.IsNullOrEmpty(relay.UpdateVersion))
             {
                 if (!string.IsNullOrEmpty(relay.UpdateSha))
-                    Updater.Check(relay, agent ? Updater.Mode.QsService : Updater.Mode.QsUser,
+                    Updater.Check(relay, agent ? Updater.Mode.QsAgent : Updater.Mode.QsPortable,
                         () => { lock (sessions) return sessions.Count == 0 && !elevating; });
                 else if (!updateShown) { updateShown = true; toast.Show("Yeni sürüm " + relay.UpdateVersion + " yayında — sitemizden indirebilirsiniz.", "download"); }
             }

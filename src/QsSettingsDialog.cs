@@ -24,6 +24,12 @@ namespace CalroZo
         private string firmMsg; private bool firmBad; private bool waitingFirm;
         private Action firmHandler;
 
+        // SKELETON: to be written (issue 3).
+        public QsSettingsDialog(Settings cfg, bool agent, RelayClient relay) : base(480, 560)
+        {
+            this.cfg = cfg; this.agent = agent; this.relay = relay;
+        }
+
         private void SyncFirmUi()
         {
             inFirm.Visible = bFirm.Visible = !firmLocked;
