@@ -9,7 +9,16 @@ namespace CalroZo
     {
         public static string UserDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalroZo", "Hizli"); } }
         public static string MachineDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CalroZo", "Hizli"); } }
-        public static string InstallDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "CalroZo", "Hizli"); } }
+        /// <summary>Program Files; where the system names none (Mono on Linux), the common data folder.</summary>
+        public static string InstallDir
+        {
+            get
+            {
+                string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                if (pf.Length == 0) pf = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                return Path.Combine(pf, "CalroZo", "Hizli Destek");
+            }
+        }
         public static string InstalledExe { get { return Path.Combine(InstallDir, "CalroZoHizli.exe"); } }
 
         /// <summary>The user's Downloads folder, made if missing.</summary>

@@ -24,10 +24,55 @@ namespace CalroZo
         private string firmMsg; private bool firmBad; private bool waitingFirm;
         private Action firmHandler;
 
-        // SKELETON: to be written (issue 3).
-        public QsSettingsDialog(Settings cfg, bool agent, RelayClient relay) : base(480, 560)
+        public QsSettingsDialog(Settings cfg, bool agent, RelayClient relay) : base(480, 588)
         {
             this.cfg = cfg; this.agent = agent; this.relay = relay;
+            Text = Heading = "Ayarlar";
+            Sub = "Hızlı Destek · v1.4.5";
+            HeadIcon = "settings";
+            int w = ClientSize.Width - PadX * 2;
+
+            bPw = new Btn("", BtnKind.Secondary, "lock") { Bounds = new Rectangle(PadX, RowPw + 68, 180, 40) };
+            bPw.Click += delegate { SetPw(); };
+            bPwOff = new Btn("Parolayı kaldır", BtnKind.DangerGhost, "power") { Bounds = new Rectangle(PadX + 192, RowPw + 68, 160, 40) };
+            bPwOff.Click += delegate
+            {
+                try { cfg.SetUnattended(null); } catch (Exception ex) { Log.E("parola", ex); }
+                Refresh2();
+            };
+            Controls.Add(bPw); Controls.Add(bPwOff);
+
+            inFirm = new Field { Placeholder = "6 haneli firma kodu", Icon = "key", Bounds = new Rectangle(PadX, RowFirm + 64, w - 132, 46) };
+            inFirm.Box.MaxLength = 7;
+            inFirm.Box.KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; SaveFirm(); } };
+            bFirm = new Btn("Kaydet", BtnKind.Primary, "check") { Bounds = new Rectangle(PadX + w - 120, RowFirm + 64, 120, 46) };
+            bFirm.Click += delegate { SaveFirm(); };
+            bFirmChange = new Btn("Değiştir", BtnKind.Secondary) { Bounds = new Rectangle(PadX + w - 120, RowFirm + 64, 120, 46) };
+            bFirmChange.Click += delegate { firmLocked = false; firmMsg = null; inFirm.Box.Text = ""; SyncFirmUi(); inFirm.Box.Focus(); };
+            Controls.Add(inFirm); Controls.Add(bFirm); Controls.Add(bFirmChange);
+            firmLocked = !string.IsNullOrEmpty(relay.FirmActiveCode);
+            if (!firmLocked) inFirm.Box.Text = FmtFirm(cfg.Firm);
+            firmHandler = () => { try { BeginInvoke((Action)OnFirmResult); } catch { } };
+            relay.FirmChanged += firmHandler;
+            FormClosed += delegate { relay.FirmChanged -= firmHandler; };
+
+            tgBoot = new Toggle { Location = new Point(ClientSize.Width - PadX - 46, RowBoot) };
+            tgBoot.Checked = agent && QsInstall.AutoStart;
+            tgBoot.CheckedChanged += delegate
+            {
+                if (agent) QsInstall.SetAutoStart(tgBoot.Checked);
+                else if (tgBoot.Checked && OnElevate != null) OnElevate();
+            };
+            Controls.Add(tgBoot);
+
+            Btn un = new Btn("Kaldır", BtnKind.DangerGhost, "trash");
+            un.Click += delegate { if (OnUninstall != null) OnUninstall(); };
+            un.Height = 44; un.Width = un.PreferredWidth(); un.Location = new Point(PadX - 8, 16);
+            footer.Controls.Add(un);
+            Btn ok = new Btn("Kapat", BtnKind.Primary);
+            ok.Click += delegate { DialogResult = DialogResult.OK; Close(); };
+            Buttons(ok);
+            Refresh2(); SyncFirmUi();
         }
 
         private void SyncFirmUi()
