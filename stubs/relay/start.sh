@@ -35,11 +35,15 @@ if [ ! -f "$data/relay.crt" ] || [ ! -f "$data/relay.key" ] || [ ! -f "$data/rel
 fi
 
 # Mono trust for the current user: cert-sync stores certificates as PEM under the user's Trust folder.
+# It makes the user's store hold just the given list; an older certificate of the same name (another
+# checkout's) has the same file name and is removed after the new one is written, so sync until it stays.
 trust="$HOME/.config/.mono/new-certs/Trust"
 body="$(sed -n '2p' "$data/relay.crt")"
-if [ "$new_cert" = 1 ] || ! grep -rqsF -- "$body" "$trust"; then
+for try in 1 2 3; do
+  if [ "$new_cert" = 0 ] && grep -rqsF -- "$body" "$trust"; then break; fi
   cert-sync --quiet --user "$data/relay.crt" >/dev/null
-fi
+  new_cert=0
+done
 
 # Both relay names resolve to this machine.
 for name in relay.vendor.example relay2.vendor.example; do
