@@ -44,12 +44,6 @@ namespace CalroZo.Tests
 
     public class SettingsTests
     {
-        static SettingsTests()
-        {
-            // Settings live under the user's data folder: point it at a scratch folder.
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "calrozo-test-" + Guid.NewGuid().ToString("N")));
-        }
-
         [Fact]
         public void DeviceKeyFirmAndPasswordPersist()
         {
