@@ -562,8 +562,8 @@ namespace CalroZo
                 r == "resume" ? "Oturum süresi doldu; lütfen yeniden bağlanın." :
                 r == "protocol" || r == "closed" ? "Uzak bilgisayarla bağlantı kurulamadı. Karşı taraftaki CalroZo'in güncel olduğundan emin olun." :
                 "Uzak bilgisayar bağlantıyı kabul etmedi.";
-            Info("Bağlantı kurulamadı", msg, true);
             closing = true;
+            Info("Bağlantı kurulamadı", msg, true);
             Close();
         }
 
