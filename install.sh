@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs what a new Debian machine lacks to build, test and run Quick Support under Mono.
 set -e
-pkgs="mono-complete xvfb xauth xdotool imagemagick gcc make libx11-dev libxtst-dev openssl"
+pkgs="mono-complete xvfb xauth gcc make libx11-dev libxtst-dev openssl"
 missing=""
 for p in $pkgs; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then
