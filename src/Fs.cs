@@ -275,7 +275,7 @@ namespace CalroZo
         {
             errors++;
             if (errors == 1) first = what + ": " + why;
-            Error = errors > 1 ? first + " (+" + (errors - 1) + " sorun daha)" : first;
+            Error = FsSender.Err(first, errors);
         }
 
         /// <summary>The parts of a relative path, or null (and an error) when it is empty, rooted
@@ -346,18 +346,20 @@ namespace CalroZo
             int files = 0, errors = 0;
             string first = null;
             byte[] buf = new byte[CHUNK];
+            // Every problem is counted; the first one is named.
+            void Note(string what) { errors++; if (first == null) first = what; }
             foreach (FsUtil.Entry e in es)
             {
                 if (cancelled != null && cancelled()) break;
                 if (e.IsDir)
                 {
                     fs.WriteJson(Json.Obj("t", "fs_dir", "req", req, "rel", e.Rel));
-                    if (e.Error != null) { errors++; if (first == null) first = e.Rel + ": " + e.Error; }
+                    if (e.Error != null) Note(e.Rel + ": " + e.Error);
                     continue;
                 }
                 FileStream src;
                 try { src = new FileStream(e.Full, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, CHUNK); }
-                catch (Exception ex) { errors++; if (first == null) first = Name(e) + ": " + Friendly.File(ex); continue; }
+                catch (Exception ex) { Note(Name(e) + ": " + Friendly.File(ex)); continue; }
                 uint id = NextId();
                 bool whole = true;
                 using (src)
@@ -368,7 +370,7 @@ namespace CalroZo
                         if (cancelled != null && cancelled()) { err = Err(first, errors); return files; }
                         int n;
                         try { n = src.Read(buf, 0, buf.Length); }
-                        catch (Exception ex) { errors++; if (first == null) first = Name(e) + ": " + Friendly.File(ex); whole = false; break; }
+                        catch (Exception ex) { Note(Name(e) + ": " + Friendly.File(ex)); whole = false; break; }
                         if (n <= 0) break;
                         fs.Write(K.T_FILE, Proto.FileChunk(id, buf, 0, n));
                         sent += n;
@@ -383,6 +385,7 @@ namespace CalroZo
         }
 
         static string Name(FsUtil.Entry e) { int i = e.Rel.LastIndexOf('/'); return i >= 0 ? e.Rel.Substring(i + 1) : e.Rel; }
-        static string Err(string first, int n) { return first == null ? null : n > 1 ? first + " (+" + (n - 1) + " sorun daha)" : first; }
+        /// <summary>"first problem" or "first problem (+N sorun daha)"; null when there was none.</summary>
+        internal static string Err(string first, int n) { return first == null ? null : n > 1 ? first + " (+" + (n - 1) + " sorun daha)" : first; }
     }
 }

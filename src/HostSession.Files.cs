@@ -71,10 +71,7 @@ namespace CalroZo
             }
         }
 
-        void Reply(params object[] kv)
-        {
-            try { fs.WriteJson(Json.Obj(kv)); } catch (Exception e) { Log.E("dosya yanıtı", e); }
-        }
+        void Reply(params object[] kv) { Send(Json.Obj(kv)); }
 
         // ---------------------------------------------------------------- one-way files
         void FileOffer(Dictionary<string, object> m)
