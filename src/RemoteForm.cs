@@ -368,6 +368,19 @@ namespace CalroZo
             bar.Controls.Add(disc);
         }
 
+        /// <summary>Arrows and Tab are not used for focus here: they reach KeyDown/KeyUp and go to
+        /// the remote side like every other key.</summary>
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            switch (keyData & Keys.KeyCode)
+            {
+                case Keys.Left: case Keys.Up: case Keys.Right: case Keys.Down: case Keys.Tab:
+                    return false;
+                default:
+                    return base.ProcessDialogKey(keyData);
+            }
+        }
+
         static bool IsExtended(Keys k)
         {
             switch (k)
