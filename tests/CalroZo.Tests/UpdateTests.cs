@@ -10,6 +10,14 @@ namespace CalroZo.Tests
     public class UpdateTests
     {
         [Fact]
+        public void BuildIsStampedWithTheVersionTheCodeNames()
+        {
+            // QsApp.InstalledOlder compares the installed exe's FileVersion with 1.4.5.
+            string v = System.Diagnostics.FileVersionInfo.GetVersionInfo(typeof(Paths).Assembly.Location).FileVersion;
+            Assert.Equal("1.4.5", new Version(v.Split(' ')[0]).ToString(3));
+        }
+
+        [Fact]
         public void UpdateIsInstalledOnlyWhenItsHashMatches()
         {
             using (var relay = new RelayHost())
