@@ -6,13 +6,15 @@ using System.Threading;
 
 namespace CalroZo
 {
-    // The host end of the file messages (see FmClient for the expert's end).
-    //  - one-way: file_offer {id,name,size} + type-5 chunks (id < 0x40000000) + file_end {id}
-    //    land in the user's Downloads folder; answered by file_accept {id} and file_done {id,name}.
-    //  - file manager: fs_list, fs_get (we send with FsSender), fs_put (we receive with
-    //    FsReceiver), fs_cancel. Every fs_get/fs_put ends with fs_done {req, files, error};
-    //    error "İptal edildi" after a cancel.
-    // Uses the session's FrameStream field `fs` (thread-safe writes).
+    /// <summary>
+    /// The host end of the file messages (see FmClient for the expert's end).
+    ///  - one-way: file_offer {id,name,size} + type-5 chunks (id below 0x40000000) + file_end {id}
+    ///    land in the user's Downloads folder; answered by file_accept {id} and file_done {id,name}.
+    ///  - file manager: fs_list, fs_get (we send with FsSender), fs_put (we receive with
+    ///    FsReceiver), fs_cancel. Every fs_get/fs_put ends with fs_done {req, files, error};
+    ///    error "İptal edildi" after a cancel.
+    /// Uses the session's FrameStream field `fs` (thread-safe writes).
+    /// </summary>
     public partial class HostSession
     {
         class GetJob { public volatile bool Cancel; }
