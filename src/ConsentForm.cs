@@ -37,7 +37,7 @@ namespace CalroZo.Modern
             Btn yes = new Btn("Kabul et", BtnKind.Primary, "check");
             yes.Click += delegate { DialogResult = DialogResult.OK; Close(); };
             Buttons(no, yes);
-            Shown += delegate { Activate(); try { System.Media.SystemSounds.Asterisk.Play(); } catch { } };
+            Shown += delegate { Activate(); };
         }
 
         public bool AllowControl { get { return ask && control.Checked; } }

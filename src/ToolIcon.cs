@@ -8,7 +8,6 @@ namespace CalroZo
     public class ToolIcon : Surface
     {
         public string Icon;
-        public bool Active;
         private bool hover;
 
         public ToolIcon() { Cursor = Cursors.Hand; Size = new Size(36, 36); }
@@ -20,7 +19,7 @@ namespace CalroZo
         {
             var g = e.Graphics; Theme.Hq(g);
             var r = new RectangleF(0.5f, 0.5f, Width - 1, Height - 1);
-            if (hover || Active) Theme.FillRound(g, r, 9, Color.FromArgb(Active ? 60 : 34, Color.White));
+            if (hover) Theme.FillRound(g, r, 9, Color.FromArgb(34, Color.White));
             float s = Math.Min(Width, Height) * 0.5f;
             Icons.Draw(g, Icon, new RectangleF((Width - s) / 2, (Height - s) / 2, s, s),
                 Enabled ? Color.White : Color.FromArgb(110, Color.White), 1.9f);
