@@ -63,7 +63,7 @@ namespace CalroZo
             List<string> r = new List<string>();
             lock (map)
             {
-                Prune(); // an expired token must not reach the agent, which would give it a new grace time
+                Prune();
                 foreach (var kv in map)
                     r.Add(kv.Key + "|" + kv.Value.Viewer + "|" + (kv.Value.Control ? 1 : 0));
             }
