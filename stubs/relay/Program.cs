@@ -12,16 +12,14 @@ namespace CalroZoRelay
             // The exe sits in bin/<Configuration>/net48/, three levels below stubs/relay.
             string home = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", ".."));
             string data = Path.Combine(home, "data"), firms = Path.Combine(home, "firms.json");
-            int port = 443;
             for (int i = 0; i < args.Length; i++)
             {
                 string v = i + 1 < args.Length ? args[i + 1] : null;
-                if (args[i] == "--port" && v != null) { port = int.Parse(v); i++; }
-                else if (args[i] == "--data" && v != null) { data = v; i++; }
+                if (args[i] == "--data" && v != null) { data = v; i++; }
                 else if (args[i] == "--firms" && v != null) { firms = v; i++; }
-                else { Console.Error.WriteLine("usage: relay.exe [--port N] [--data DIR] [--firms FILE]"); return 2; }
+                else { Console.Error.WriteLine("usage: relay.exe [--data DIR] [--firms FILE]"); return 2; }
             }
-            var server = new RelayServer(data, firms, port);
+            var server = new RelayServer(data, firms, 443);
             server.Start();
             var quit = new ManualResetEvent(false);
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; quit.Set(); };

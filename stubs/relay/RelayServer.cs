@@ -35,7 +35,7 @@ namespace CalroZoRelay
         string shaFile; DateTime shaTime; long shaLen; string shaHex;  // update file hash cache
 
         class Firm { public string Code, Name, LogoFile, LogoHash; }
-        class Support { public string State = "waiting", By, Firm, User, Note; }
+        class Support { public string Firm, User, Note; }
         class Conn { public TcpClient Tcp; public Stream S; public string Key, Id; public Firm Firm; public volatile bool Replaced; public readonly object W = new object(); }
 
         public RelayServer(string dataDir, string firmsFile, int port)
@@ -44,9 +44,6 @@ namespace CalroZoRelay
             this.firmsFile = Path.GetFullPath(firmsFile);
             this.port = port;
         }
-
-        /// <summary>The port actually listened on (useful when constructed with port 0).</summary>
-        public int Port { get { return listener == null ? port : ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
         public void Start()
         {
@@ -61,7 +58,7 @@ namespace CalroZoRelay
             listener = new TcpListener(IPAddress.Any, port);
             listener.Start();
             new Thread(AcceptLoop) { IsBackground = true, Name = "relay-accept" }.Start();
-            Log("relay listening on port " + Port + ", data " + dataDir + ", " + firms.Count + " firm(s), " + ids.Count + " known id(s)");
+            Log("relay listening on port " + port + ", data " + dataDir + ", " + firms.Count + " firm(s), " + ids.Count + " known id(s)");
         }
 
         public void Stop()
@@ -271,9 +268,9 @@ namespace CalroZoRelay
             else if (code != "") w["firm_err"] = "gecersiz";
             string ver, url, sha;
             if (UpdateFor(Str(m, "ver"), out ver, out url, out sha)) { w["update"] = ver; w["url"] = url; w["sha256"] = sha; }
-            Support s;
-            lock (support) support.TryGetValue(c.Key, out s);
-            w["support"] = s != null ? Obj("state", s.State, "by", s.By) : Obj("state", "none", "by", null);
+            bool waiting;
+            lock (support) waiting = support.ContainsKey(c.Key);
+            w["support"] = Obj("state", waiting ? "waiting" : "none");
             Send(c, w);
             Log("welcome: id=" + c.Id + " name=" + Str(m, "name") + " os=" + Str(m, "os") + " ver=" + Str(m, "ver")
                 + (code != "" ? " firm=" + code + (c.Firm != null ? "" : " (unknown)") : "") + (ver != null ? " update=" + ver : ""));
@@ -362,7 +359,6 @@ namespace CalroZoRelay
             long len = 0;
             foreach (string l in lines)
                 if (l.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) long.TryParse(l.Substring(15).Trim(), out len);
-            if (len < 0 || len > 16 * 1024 * 1024) { Reply(s, 413, "text/plain", Encoding.ASCII.GetBytes("too large")); return; }
             byte[] body = new byte[len];
             if (Fill(s, body, 0, (int)len) < len) return;
             string file, ver;
@@ -371,11 +367,11 @@ namespace CalroZoRelay
                 Log("tani: " + Encoding.UTF8.GetString(body));
                 Reply(s, 200, "text/plain", Encoding.ASCII.GetBytes("ok"));
             }
-            else if ((method == "GET" || method == "HEAD") && path.StartsWith("/indir/") && (file = UpdateFile(out ver)) != null
+            else if (method == "GET" && path.StartsWith("/indir/") && (file = UpdateFile(out ver)) != null
                 && Uri.UnescapeDataString(path.Substring(7)) == Path.GetFileName(file))
             {
                 Log("http " + method + " " + path + " -> 200");
-                Reply(s, 200, "application/octet-stream", method == "HEAD" ? null : File.ReadAllBytes(file), new FileInfo(file).Length);
+                Reply(s, 200, "application/octet-stream", File.ReadAllBytes(file));
             }
             else
             {
@@ -384,14 +380,14 @@ namespace CalroZoRelay
             }
         }
 
-        static void Reply(Stream s, int code, string type, byte[] body, long len = -1)
+        static void Reply(Stream s, int code, string type, byte[] body)
         {
-            string status = code == 200 ? "OK" : code == 404 ? "Not Found" : "Payload Too Large";
+            string status = code == 200 ? "OK" : "Not Found";
             string h = "HTTP/1.1 " + code + " " + status + "\r\nContent-Type: " + type + "\r\nContent-Length: "
-                + (len >= 0 ? len : body.Length) + "\r\nConnection: close\r\n\r\n";
+                + body.Length + "\r\nConnection: close\r\n\r\n";
             byte[] hb = Encoding.ASCII.GetBytes(h);
             s.Write(hb, 0, hb.Length);
-            if (body != null) s.Write(body, 0, body.Length);
+            s.Write(body, 0, body.Length);
             s.Flush();
         }
     }

@@ -1,5 +1,5 @@
 # Stand-in for the vendor's relay server (a test/dev replacement, not the real one): build, certificate, hosts, run.
-# Usage: bash stubs/relay/start.sh [--setup-only] [--port N]   (run as root: binds 443, edits /etc/hosts)
+# Usage: bash stubs/relay/start.sh [--setup-only]   (run as root: binds 443, edits /etc/hosts)
 set -e
 here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 data="$here/data"

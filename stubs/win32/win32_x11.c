@@ -75,9 +75,9 @@ static void root_size(int *w, int *h)
 EXPORT int GetSystemMetrics(int index)
 {
     int w, h;                                       /* 76/77: virtual desktop origin = 0 */
-    if (index != 0 && index != 1 && index != 78 && index != 79) return 0;
+    if (index != 78 && index != 79) return 0;
     pthread_mutex_lock(&lock); root_size(&w, &h); pthread_mutex_unlock(&lock);
-    return (index == 0 || index == 78) ? w : h;
+    return index == 78 ? w : h;
 }
 
 /* ---- DCs and DIBs ---- */
@@ -107,7 +107,7 @@ EXPORT void *CreateDIBSection(void *hdc, const BITMAPINFOHEADER *bi, uint32_t us
     dib_t *d; int w, h;
     (void)hdc; (void)usage; (void)section; (void)offset;
     if (bits) *bits = NULL;
-    if (!bi || bi->biBitCount != 32 || (bi->biCompression != 0 && bi->biCompression != 3)) return NULL;
+    if (!bi || bi->biBitCount != 32 || bi->biCompression != 0) return NULL;
     w = bi->biWidth; h = bi->biHeight < 0 ? -bi->biHeight : bi->biHeight;
     if (w <= 0 || h <= 0 || (size_t)w * h > (size_t)1 << 28) return NULL;
     if (!(d = calloc(1, sizeof *d))) return NULL;
@@ -263,18 +263,14 @@ static void mouse(const MOUSEINPUT *mi)
     static const uint32_t bt[] = { 0x2, 1, 0x4, 1, 0x8, 3, 0x10, 3, 0x20, 2, 0x40, 2 };  /* L, R, M down/up */
     static int wheel, hwheel;
     uint32_t f = mi->dwFlags, i;
-    if (f & 0x1) {
-        if (f & 0x8000) {                    /* 0..65535 over the (virtual) desktop; origin 0 here */
-            int W, H, px, py;
-            root_size(&W, &H);
-            px = (int)((int64_t)mi->dx * W / 65536); py = (int)((int64_t)mi->dy * H / 65536);
-            px = px < 0 ? 0 : px >= W ? W - 1 : px; py = py < 0 ? 0 : py >= H ? H - 1 : py;
-            XTestFakeMotionEvent(dpy, DefaultScreen(dpy), px, py, CurrentTime);
-        } else XTestFakeRelativeMotionEvent(dpy, mi->dx, mi->dy, CurrentTime);
+    if (f & 0x1) {                           /* absolute: 0..65535 over the (virtual) desktop; origin 0 here */
+        int W, H, px, py;
+        root_size(&W, &H);
+        px = (int)((int64_t)mi->dx * W / 65536); py = (int)((int64_t)mi->dy * H / 65536);
+        px = px < 0 ? 0 : px >= W ? W - 1 : px; py = py < 0 ? 0 : py >= H ? H - 1 : py;
+        XTestFakeMotionEvent(dpy, DefaultScreen(dpy), px, py, CurrentTime);
     }
     for (i = 0; i < 12; i += 2) if (f & bt[i]) click(bt[i + 1], !(i & 2));
-    if (f & 0x80) click(mi->mouseData == 2 ? 9 : 8, 1);      /* XBUTTON1/2 */
-    if (f & 0x100) click(mi->mouseData == 2 ? 9 : 8, 0);
     if (f & 0x800) notches(&wheel, mi->mouseData, 4, 5);     /* + = away from the user: up */
     if (f & 0x1000) notches(&hwheel, mi->mouseData, 7, 6);   /* + = tilt right */
 }
