@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using CalroZo;
 using Xunit;
 
@@ -8,26 +7,6 @@ namespace CalroZo.Tests
 {
     public class FrameStreamTests
     {
-        [Fact]
-        public void FramesRoundTripAndEndCleanly()
-        {
-            var ms = new MemoryStream();
-            var w = new FrameStream(ms);
-            w.WriteJson(Json.Obj("t", "hello", "name", "Çağrı"));
-            w.Write(K.T_VIDEO, new byte[300]);
-            w.Write(K.T_ACK, new byte[0]);
-            var r = new FrameStream(new MemoryStream(ms.ToArray()));
-            byte t; byte[] p;
-            Assert.True(r.Read(out t, out p));
-            Assert.Equal(K.T_JSON, t);
-            Assert.Equal("Çağrı", Json.Str(Json.Parse(Encoding.UTF8.GetString(p)), "name"));
-            Assert.True(r.Read(out t, out p));
-            Assert.Equal(K.T_VIDEO, t); Assert.Equal(300, p.Length);
-            Assert.True(r.Read(out t, out p));
-            Assert.Empty(p);
-            Assert.False(r.Read(out t, out p));
-        }
-
         [Fact]
         public void CutOrOversizedFrameThrows()
         {

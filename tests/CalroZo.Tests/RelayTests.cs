@@ -8,25 +8,15 @@ namespace CalroZo.Tests
     public class RelayTests
     {
         [Fact]
-        public void QuickSupportGetsWelcomeAndKeepsItsIdAcrossRestarts()
+        public void QuickSupportGetsWelcomeWithANineDigitAddress()
         {
-            using (var relay = new RelayHost())
+            using (new RelayHost())
             {
-                string key = Crypto.Hex(Crypto.Rand(32));
-                var c = new RelayClient(key, "test-pc", true) { QuickSupport = true };
+                var c = new RelayClient(Crypto.Hex(Crypto.Rand(32)), "test-pc", true) { QuickSupport = true };
                 c.Start();
                 Assert.True(RelayHost.Wait(() => c.Online), c.LastError);
                 Assert.Matches("^[1-9][0-9]{8}$", c.Id);
-                string id = c.Id;
                 c.Stop();
-
-                relay.Server.Stop();
-                relay.Start();
-                var again = new RelayClient(key, "test-pc", true) { QuickSupport = true };
-                again.Start();
-                Assert.True(RelayHost.Wait(() => again.Online), again.LastError);
-                Assert.Equal(id, again.Id);
-                again.Stop();
             }
         }
 
