@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using CalroZo;
 using Xunit;
 
@@ -17,6 +18,19 @@ namespace CalroZo.Tests
                 Assert.True(RelayHost.Wait(() => c.Online), c.LastError);
                 Assert.Matches("^[1-9][0-9]{8}$", c.Id);
                 c.Stop();
+            }
+        }
+
+        [Fact]
+        public void DiagnosticEventReachesTheRelay()
+        {
+            using (var relay = new RelayHost())
+            {
+                string where = "test-" + Guid.NewGuid().ToString("N");
+                Diag.Event(where, "ayrinti 42");
+                string log = File.ReadAllText(Path.Combine(relay.Data, "relay.log"));
+                Assert.Contains("\"where\":\"" + where + "\"", log);
+                Assert.Contains("\"err\":\"" + where + ": ayrinti 42\"", log);
             }
         }
 

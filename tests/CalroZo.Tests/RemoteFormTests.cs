@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -26,12 +25,9 @@ namespace CalroZo.Tests
         [InlineData(false)]
         public void ArrowsAndTabGoToTheRemoteLikeLettersOnlyWithControl(bool control)
         {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            TcpClient c = new TcpClient();
-            c.Connect(IPAddress.Loopback, ((IPEndPoint)l.LocalEndpoint).Port);
-            FrameStream host = new FrameStream(l.AcceptTcpClient().GetStream());
-            l.Stop();
+            TcpClient c, h;
+            SessionTests.Loopback(out c, out h);
+            FrameStream host = new FrameStream(h.GetStream());
             ViewerSession vs = new ViewerSession(new FrameStream(c.GetStream()), null, true);
             host.WriteJson(Json.Obj("t", "hello", "name", "müşteri", "os", "windows"));
             vs.Start();

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -28,16 +30,10 @@ namespace CalroZo.Tests
 
             public Link(Settings s, Action<HostSession> setup)
             {
-                TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                TcpClient c = new TcpClient { ReceiveTimeout = 5000 };
-                c.Connect(IPAddress.Loopback, ((IPEndPoint)l.LocalEndpoint).Port);
-                TcpClient h = l.AcceptTcpClient();
-                l.Stop();
-                Host = new HostSession(new FrameStream(h.GetStream()), s, "111222333", "Uzman");
-                Host.OnEnded = ended.Set;
-                setup(Host);
-                new Thread(Host.Run) { IsBackground = true }.Start();
+                TcpClient c, h;
+                Loopback(out c, out h);
+                c.ReceiveTimeout = 5000;
+                Host = StartHost(h, s, setup, ended);
                 X = new FrameStream(c.GetStream());
                 Hello = Next();
             }
@@ -64,6 +60,50 @@ namespace CalroZo.Tests
             }
 
             public void Dispose() { X.Dispose(); Assert.True(ended.Wait(5000), "host did not end"); }
+        }
+
+        /// <summary>Both ends of a loopback TCP connection.</summary>
+        internal static void Loopback(out TcpClient expert, out TcpClient host)
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            expert = new TcpClient();
+            expert.Connect(IPAddress.Loopback, ((IPEndPoint)l.LocalEndpoint).Port);
+            host = l.AcceptTcpClient();
+            l.Stop();
+        }
+
+        static HostSession StartHost(TcpClient h, Settings s, Action<HostSession> setup, ManualResetEventSlim ended)
+        {
+            HostSession host = new HostSession(new FrameStream(h.GetStream()), s, "111222333", "Uzman");
+            host.OnEnded = ended.Set;
+            setup(host);
+            new Thread(host.Run) { IsBackground = true }.Start();
+            return host;
+        }
+
+        /// <summary>The program's own two ends joined: the expert's ViewerSession, connected, and
+        /// the customer's HostSession, which accepts.</summary>
+        sealed class Pair : IDisposable
+        {
+            public readonly HostSession Host;
+            public readonly ViewerSession Vs;
+            readonly ManualResetEventSlim ended = new ManualResetEventSlim();
+
+            public Pair(Action<HostSession> setup)
+            {
+                TcpClient c, h;
+                Loopback(out c, out h);
+                Host = StartHost(h, Plain(), x => { x.ConsentPrompt = (w, u) => true; setup(x); }, ended);
+                var connected = new ManualResetEventSlim();
+                Vs = new ViewerSession(new FrameStream(c.GetStream()), null, true);
+                Vs.Connected += connected.Set;
+                Vs.Start();
+                Assert.True(connected.Wait(5000), "not connected");
+            }
+
+            /// <summary>The expert closes; the customer's end is over.</summary>
+            public void Dispose() { Vs.Stop(); Assert.True(ended.Wait(5000), "host did not end"); }
         }
 
         static Settings Plain()
@@ -135,6 +175,72 @@ namespace CalroZo.Tests
             foreach (string tok in new[] { first, second })
                 using (var l = new Link(Plain(), h => h.ConsentPrompt = Never))
                     Assert.Equal("resume", l.Auth("mode", "resume", "token", tok, "want", "control").Str("reason"));
+        }
+
+        [Fact]
+        public void ChatGoesBothWays()
+        {
+            var toHost = new BlockingCollection<string>();
+            var toExpert = new BlockingCollection<string>();
+            using (var p = new Pair(h => h.OnChat = toHost.Add))
+            {
+                p.Vs.ChatReceived += toExpert.Add;
+                p.Vs.SendChat("merhaba");
+                p.Host.SendChat("selam");
+                string got;
+                Assert.True(toHost.TryTake(out got, 5000));
+                Assert.Equal("merhaba", got);
+                Assert.True(toExpert.TryTake(out got, 5000));
+                Assert.Equal("selam", got);
+            }
+        }
+
+        [Fact]
+        public void LeftMessageReachesTheCustomerAndTheTokenEndsWithIt()
+        {
+            var left = new BlockingCollection<string>();
+            string token, got;
+            using (var p = new Pair(h => h.OnLeaveMessage = left.Add))
+            {
+                token = p.Vs.ResumeToken;
+                p.Vs.SendChat("İşlem tamam, iyi günler", true);
+                Assert.True(left.TryTake(out got, 5000));
+            }
+            Assert.Equal("İşlem tamam, iyi günler", got);
+            using (var l = new Link(Plain(), h => h.ConsentPrompt = Never))
+                Assert.Equal("resume", l.Auth("mode", "resume", "token", token, "want", "control").Str("reason"));
+        }
+
+        [Fact]
+        public void FileManagerUploadsAndDownloadsOverTheSession()
+        {
+            string tmp = Path.Combine(Path.GetTempPath(), "fm-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                string mine = Directory.CreateDirectory(Path.Combine(tmp, "uzman", "proje", "alt")).Parent.FullName;
+                byte[] a = new byte[300 * 1024 + 7];
+                new Random(1).NextBytes(a);
+                File.WriteAllBytes(Path.Combine(mine, "a.bin"), a);
+                File.WriteAllText(Path.Combine(mine, "alt", "not.txt"), "merhaba");
+                string remote = Directory.CreateDirectory(Path.Combine(tmp, "musteri")).FullName;
+                string back = Directory.CreateDirectory(Path.Combine(tmp, "geri")).FullName;
+                var done = new BlockingCollection<FmClient.Job>();
+                FmClient.Job j;
+                using (var p = new Pair(h => { }))
+                {
+                    p.Vs.Fm.Upload(new List<string> { mine }, remote, null, done.Add);
+                    Assert.True(done.TryTake(out j, 10000));
+                    Assert.Null(j.Error);
+                    Assert.Equal(2, j.Files);
+                    p.Vs.Fm.Download(new List<string> { Path.Combine(remote, "proje") }, back, null, done.Add);
+                    Assert.True(done.TryTake(out j, 10000));
+                    Assert.Null(j.Error);
+                    Assert.Equal(2, j.Files);
+                }
+                Assert.Equal(a, File.ReadAllBytes(Path.Combine(back, "proje", "a.bin")));
+                Assert.Equal("merhaba", File.ReadAllText(Path.Combine(back, "proje", "alt", "not.txt")));
+            }
+            finally { try { Directory.Delete(tmp, true); } catch { } }
         }
 
         static Point Pointer()

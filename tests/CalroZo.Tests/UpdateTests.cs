@@ -22,8 +22,10 @@ namespace CalroZo.Tests
         {
             using (var relay = new RelayHost())
             {
-                // The relay announces a newer build it serves, with that file's SHA-256.
-                byte[] build = Crypto.Rand(200000);
+                // The relay announces a newer build it serves, with that file's SHA-256. It is a
+                // harmless program here (the relay stand-in, which only prints its usage when the
+                // agent starts it with --qs-install).
+                byte[] build = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "relay.exe"));
                 File.WriteAllBytes(Path.Combine(relay.Data, "yeni.exe"), build);
                 File.WriteAllText(Path.Combine(relay.Data, "update.json"), "{\"version\":\"9.0." + Environment.TickCount + "\",\"file\":\"yeni.exe\"}");
                 var c = new RelayClient(Crypto.Hex(Crypto.Rand(32)), "test-pc", true) { QuickSupport = true };
@@ -36,16 +38,16 @@ namespace CalroZo.Tests
                 Updater.Status += h;
                 try
                 {
-                    string file = Path.Combine(Path.GetTempPath(), "CalroZo_guncelleme", "CalroZo-Setup-" + c.UpdateVersion + ".exe");
-                    Updater.Check(c, Updater.Mode.FullAgent, null);
+                    string file = Path.Combine(Path.GetTempPath(), "CalroZo_guncelleme", "CalroZo-HizliDestek-" + c.UpdateVersion + ".exe");
+                    Updater.Check(c, Updater.Mode.QsAgent, null);
                     Assert.True(RelayHost.Wait(() => { lock (said) return said.Contains("Sürüm " + c.UpdateVersion + " kuruluyor…"); }));
                     Assert.Equal(build, File.ReadAllBytes(file));
 
                     // The same file announced under another hash is refused and removed.
                     c.UpdateVersion += ".1";
                     c.UpdateSha = Crypto.Hex(new byte[32]);
-                    string bad = Path.Combine(Path.GetTempPath(), "CalroZo_guncelleme", "CalroZo-Setup-" + c.UpdateVersion + ".exe");
-                    Updater.Check(c, Updater.Mode.FullAgent, null);
+                    string bad = Path.Combine(Path.GetTempPath(), "CalroZo_guncelleme", "CalroZo-HizliDestek-" + c.UpdateVersion + ".exe");
+                    Updater.Check(c, Updater.Mode.QsAgent, null);
                     Assert.True(RelayHost.Wait(() => { lock (said) return said.Contains("Güncelleme dosyası doğrulanamadı; daha sonra yeniden denenecek"); }));
                     Assert.False(File.Exists(bad));
                     lock (said) Assert.DoesNotContain("Sürüm " + c.UpdateVersion + " kuruluyor…", said);
