@@ -28,7 +28,7 @@ namespace CalroZo
         {
             this.cfg = cfg; this.agent = agent; this.relay = relay;
             Text = Heading = "Ayarlar";
-            Sub = "Hızlı Destek · v1.4.5";
+            Sub = "Hızlı Destek · v" + K.VERSION;
             HeadIcon = "settings";
             int w = ClientSize.Width - PadX * 2;
 
