@@ -32,7 +32,6 @@ namespace CalroZoRelay
         TcpListener listener;
         X509Certificate2 cert;
         volatile bool stopping;
-        string shaFile; DateTime shaTime; long shaLen; string shaHex;  // update file hash cache
 
         class Firm { public string Code, Name, LogoFile, LogoHash; }
         class Support { public string Firm, User, Note; }
@@ -324,13 +323,7 @@ namespace CalroZoRelay
             Version have, offer;
             if (file == null || !Version.TryParse(ver ?? "", out offer) || !Version.TryParse(clientVer, out have) || offer <= have) { ver = null; return false; }
             url = "https://" + Host + "/indir/" + Path.GetFileName(file);
-            lock (logLock)
-            {
-                var fi = new FileInfo(file);
-                if (shaFile != file || shaTime != fi.LastWriteTimeUtc || shaLen != fi.Length)
-                { shaHex = Sha256(file); shaFile = file; shaTime = fi.LastWriteTimeUtc; shaLen = fi.Length; }
-                sha = shaHex;
-            }
+            sha = Sha256(file);
             return true;
         }
 
