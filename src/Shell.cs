@@ -71,7 +71,7 @@ public class ModernForm : Form {
     base.WndProc(ref m);
     const int WM_NCHITTEST = 0x0084;
     if (m.Msg == WM_NCHITTEST && Resizable && WindowState == FormWindowState.Normal) {
-      Point p = PointToClient(new Point((short)(m.LParam.ToInt32() & 0xffff), (short)(m.LParam.ToInt32() >> 16 & 0xffff)));
+      Point p = PointToClient(new Point((short)(m.LParam.ToInt64() & 0xffff), (short)(m.LParam.ToInt64() >> 16 & 0xffff)));
       bool l = p.X < 7, r = p.X >= Width - 7, t = p.Y < 7, bt = p.Y >= Height - 7;
       if (t && l) m.Result = new IntPtr(13); else if (t && r) m.Result = new IntPtr(14);
       else if (bt && l) m.Result = new IntPtr(16); else if (bt && r) m.Result = new IntPtr(17);
