@@ -81,6 +81,8 @@ namespace CalroZo
 
         public void Start()
         {
+            // A loop that Stop has woken ends before the new one starts.
+            if (th != null) th.Join();
             stop = false;
             th = new Thread(Loop) { IsBackground = true, Name = "relay" };
             th.Start();
@@ -90,9 +92,10 @@ namespace CalroZo
         public void Stop()
         {
             stop = true;
-            // Closing the socket unblocks the pending Read so Loop can see the stop flag. PingLoop
-            // exits after its current sleep.
+            // Closing the socket unblocks the pending Read, and the Set cuts short a wait between
+            // attempts, so Loop can see the stop flag. PingLoop exits after its current sleep.
             Close();
+            wake.Set();
         }
 
         private void Close()

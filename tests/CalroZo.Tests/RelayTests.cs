@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
 using CalroZo;
 using Xunit;
 
@@ -18,6 +20,25 @@ namespace CalroZo.Tests
                 Assert.True(RelayHost.Wait(() => c.Online), c.LastError);
                 Assert.Matches("^[1-9][0-9]{8}$", c.Id);
                 c.Stop();
+            }
+        }
+
+        [Fact]
+        public void StopInTheRetryWaitThenStartKeepsOneConnection()
+        {
+            var c = new RelayClient(Crypto.Hex(Crypto.Rand(32)), "test-pc", true) { QuickSupport = true };
+            using (new RelayHost()) { c.Start(); Assert.True(RelayHost.Wait(() => c.Online), c.LastError); }
+            Assert.True(RelayHost.Wait(() => !c.Online));
+            Thread.Sleep(300);   // the relay is gone: the loop waits 1 s before the next attempt
+            c.Stop();
+            c.Start();
+            using (var relay = new RelayHost())
+            {
+                Assert.True(RelayHost.Wait(() => c.Online), c.LastError);
+                Thread.Sleep(3000);   // time for a second loop's attempts
+                c.Stop();
+                string log = File.ReadAllText(Path.Combine(relay.Data, "relay.log"));
+                Assert.Single(Regex.Matches(log, "welcome: id="));
             }
         }
 
