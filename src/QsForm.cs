@@ -53,7 +53,7 @@ namespace CalroZo
             inNote = new Field { Placeholder = "Sorununuzu kısaca yazın (isteğe bağlı)", Icon = "chat" };
             inNote.Bounds = new Rectangle(SUP.X + 18, SUP.Y + 58, SUP.Width - 36, 46);
             inNote.Box.MaxLength = 400;
-            inNote.Box.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; RequestSupport(); } };
+            inNote.Box.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; if (btnSupport.Enabled) RequestSupport(); } };
             Controls.Add(inNote);
             btnSupport = new Btn("Destek iste", BtnKind.Primary, "send")
             { Bounds = new Rectangle(SUP.X + 18, SUP.Y + 114, SUP.Width - 36, 44) };
@@ -146,7 +146,7 @@ namespace CalroZo
                     var old = logo; logo = null;
                     logoHash = string.IsNullOrEmpty(h) ? null : h;
                     if (bytes != null)
-                        try { using (var ms = new System.IO.MemoryStream(System.IO.File.ReadAllBytes(bytes))) logo = new Bitmap(Image.FromStream(ms)); }
+                        try { using (var ms = new System.IO.MemoryStream(System.IO.File.ReadAllBytes(bytes))) using (var img = Image.FromStream(ms)) logo = new Bitmap(img); }
                         catch (Exception ex) { Log.E("", ex); }
                     if (old != null) old.Dispose();
                 }
@@ -518,7 +518,7 @@ namespace CalroZo
             {
                 var prev = g.Clip; g.Clip = clip;
                 Theme.Pill(g, CARD.X + 22, CARD.Y + 102, status, sc, sf, true, 26);
-                g.Clip = prev;
+                g.Clip = prev; prev.Dispose();
             }
 
             // Yönetici kartı
