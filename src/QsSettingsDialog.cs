@@ -92,11 +92,11 @@ namespace CalroZo
             // Only an empty code (which removes it) or exactly six characters after CleanId are
             // accepted; anything else stops here without saving.
             if (v.Length != 0 && v.Length != 6) { firmMsg = "Firma kodu 6 haneli olmalı."; firmBad = true; Invalidate(); return; }
-            // A failure to persist is only logged, and the relay still receives the code below.
-            try { cfg.Firm = v; } catch (Exception ex) { Log.E("firma kaydet", ex); }
+            // A failure to persist is shown and nothing goes to the relay.
+            try { cfg.Firm = v; } catch (Exception ex) { Log.E("firma kaydet", ex); firmMsg = "Firma kodu kaydedilemedi: " + ex.Message; firmBad = true; Invalidate(); return; }
             relay.SetFirm(v);
-            // Removing needs no server check, so waitingFirm stays unset.
-            if (v.Length == 0) { firmMsg = "Firma kodu kaldırıldı."; firmBad = false; Invalidate(); return; }
+            // Removing needs no server check, so an earlier save stops waiting.
+            if (v.Length == 0) { firmMsg = "Firma kodu kaldırıldı."; firmBad = false; waitingFirm = false; Invalidate(); return; }
             // waitingFirm stays true until OnFirmResult runs; while it is set, the message is
             // drawn muted.
             waitingFirm = true; firmMsg = relay.Online ? "Doğrulanıyor…" : "Kaydedildi; sunucuya bağlanınca doğrulanacak.";
