@@ -439,10 +439,11 @@ namespace CalroZo
             }
             int id = Interlocked.Increment(ref reqSeq);
             // Registered before writing so a fast reply finds its callback. On write failure the
-            // entry is removed and the caller still gets exactly one connect_fail.
+            // entry is removed and the caller still gets exactly one connect_fail: none here when
+            // FailWaits has already taken it.
             lock (waits) { waits[id] = cb; }
             try { fs.WriteJson(Json.Obj("t", "connect", "target", target, "req", id)); }
-            catch { lock (waits) { waits.Remove(id); } cb(Json.Obj("t", "connect_fail", "reason", "offline_self")); }
+            catch { bool had; lock (waits) { had = waits.Remove(id); } if (had) cb(Json.Obj("t", "connect_fail", "reason", "offline_self")); }
         }
 
         public void Reject(string sid, string reason)
