@@ -14,7 +14,7 @@ namespace CalroZo
     public class ViewerSession
     {
         volatile bool running = true;
-        uint fileSeq = 1;
+        int fileSeq;
         Dictionary<uint, FileStream> incoming = new Dictionary<uint, FileStream>();
         // volatile: yeniden bağlanınca döngü akışı değiştirir; SendInput/Fm her zaman GÜNCEL
         // akışı kullansın (kopmuş eski nesneyi değil).
@@ -122,7 +122,9 @@ namespace CalroZo
                         // diğer sonuçlarda son alınan jeton bir sonraki denemeye verilir
                         ResumeWith = ResumeToken;
                     }
-                    // null means the deadline passed or the user stopped the session.
+                    // The last stream is closed first; a refused or denied run returned without
+                    // closing it. null means the deadline passed or the user stopped the session.
+                    try { fs.Dispose(); } catch { }
                     FrameStream nf = Reconnect();
                     if (nf == null) break;
                     fs = nf;     // SendInput/Fm vb. artık yeni akışı kullanır
@@ -239,7 +241,8 @@ namespace CalroZo
                     while (running && !StoppedByUser) {
                         Thread.Sleep(10000);
                         if (!object.ReferenceEquals(cur, fs)) break;   // akış değiştiyse (yeniden bağlanıldı) dur
-                        try { cur.WriteJson(Json.Obj("t", "ping")); } catch { } // kopukluk ana döngüde Read hatası olarak yakalanır
+                        // kopukluk ana döngüde Read hatası olarak yakalanır; yazılamayan akışta ping biter
+                        try { cur.WriteJson(Json.Obj("t", "ping")); } catch { break; }
                     }
                 }) { IsBackground = true }.Start();
 
@@ -452,7 +455,7 @@ namespace CalroZo
                 try
                 {
                     var fi = new FileInfo(path);
-                    uint id = fileSeq++;
+                    uint id = (uint)Interlocked.Increment(ref fileSeq);
                     fs.WriteJson(Json.Obj("t", "file_offer", "id", (long)id, "name", fi.Name, "size", fi.Length));
                     using (FileStream src = File.OpenRead(path))
                     {
