@@ -107,7 +107,9 @@ namespace CalroZo
                 SyncButtons();
                 if (!vs.HostFm) toast.Show("Uzak bilgisayardaki CalroZo sürümü dosya yöneticisini desteklemiyor — güncellenmeli.", "warn");
             };
-            vs.Ended += delegate { try { BeginInvoke(new Action(delegate { status = "Oturum kapandı."; SyncButtons(); foot.Invalidate(); })); } catch { } };
+            Action ended = delegate { try { BeginInvoke(new Action(delegate { status = "Oturum kapandı."; SyncButtons(); foot.Invalidate(); })); } catch { } };
+            vs.Ended += ended;
+            FormClosed += delegate { vs.Ended -= ended; };
         }
 
         void SyncButtons()

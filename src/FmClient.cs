@@ -69,7 +69,8 @@ namespace CalroZo
                 Completed = done
             };
             job = j;
-            fs.WriteJson(Json.Obj("t", "fs_get", "req", j.Req, "paths", remotePaths));
+            try { fs.WriteJson(Json.Obj("t", "fs_get", "req", j.Req, "paths", remotePaths)); }
+            catch { job = null; j.Rx.Abort(); throw; }
             return j;
         }
 
