@@ -898,14 +898,14 @@ namespace CalroZo
         {
             Theme.Hq(g);
             // The spinner timer is created only once. At 9 degrees per 40 ms tick a full turn
-            // takes 1.6 s, and it stops when a frame arrives.
+            // takes 1.6 s, and it stops when a frame arrives or the view is gone.
             if (spinT == null)
             {
                 spinT = new Timer { Interval = 40 };
                 spinT.Tick += delegate
                 {
                     spin = (spin + 9f) % 360f;
-                    if (vs.Frame != null)
+                    if (vs.Frame != null || IsDisposed)
                     {
                         spinT.Stop();
                     }
