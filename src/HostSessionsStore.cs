@@ -114,10 +114,12 @@ namespace CalroZo
         {
             try
             {
-                Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, CreateNoWindow = true });
-                if (p == null) return -1;
-                if (!p.WaitForExit(waitMs)) return -1;
-                return p.ExitCode;
+                using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, CreateNoWindow = true }))
+                {
+                    if (p == null) return -1;
+                    if (!p.WaitForExit(waitMs)) return -1;
+                    return p.ExitCode;
+                }
             }
             catch (Exception ex) { Log.E("Run " + file, ex); return -1; }
         }
