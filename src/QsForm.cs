@@ -53,7 +53,7 @@ namespace CalroZo
             inNote = new Field { Placeholder = "Sorununuzu kısaca yazın (isteğe bağlı)", Icon = "chat" };
             inNote.Bounds = new Rectangle(SUP.X + 18, SUP.Y + 58, SUP.Width - 36, 46);
             inNote.Box.MaxLength = 400;
-            inNote.Box.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; if (btnSupport.Enabled) RequestSupport(); } };
+            inNote.Box.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; if (btnSupport.Enabled && btnSupport.Visible) RequestSupport(); } };
             Controls.Add(inNote);
             btnSupport = new Btn("Destek iste", BtnKind.Primary, "send")
             { Bounds = new Rectangle(SUP.X + 18, SUP.Y + 114, SUP.Width - 36, 44) };
