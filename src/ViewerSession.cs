@@ -122,8 +122,9 @@ namespace CalroZo
                         // diğer sonuçlarda son alınan jeton bir sonraki denemeye verilir
                         ResumeWith = ResumeToken;
                     }
-                    // The last stream is closed first; a refused or denied run returned without
-                    // closing it. null means the deadline passed or the user stopped the session.
+                    // The last stream is closed first; a run that returned early (a refused
+                    // token, a missing reply) left it open. null means the deadline passed or the
+                    // user stopped the session.
                     try { fs.Dispose(); } catch { }
                     FrameStream nf = Reconnect();
                     if (nf == null) break;
