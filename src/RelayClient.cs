@@ -81,8 +81,10 @@ namespace CalroZo
 
         public void Start()
         {
-            // A loop that Stop has woken ends before the new one starts.
+            // A loop that Stop has woken ends before the new one starts, and the wake Stop set is
+            // cleared so the new loop's first wait is not cut short.
             if (th != null) th.Join();
+            wake.Reset();
             stop = false;
             th = new Thread(Loop) { IsBackground = true, Name = "relay" };
             th.Start();

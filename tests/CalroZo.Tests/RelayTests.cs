@@ -43,6 +43,21 @@ namespace CalroZo.Tests
         }
 
         [Fact]
+        public void StopWhileOnlineThenStartWaitsBeforeTheNextAttempt()
+        {
+            var c = new RelayClient(Crypto.Hex(Crypto.Rand(32)), "test-pc", true) { QuickSupport = true };
+            using (new RelayHost()) { c.Start(); Assert.True(RelayHost.Wait(() => c.Online), c.LastError); c.Stop(); }
+            Thread.Sleep(300);   // the old loop reports its closed stream
+            int attempts = 0;
+            c.StateChanged += () => Interlocked.Increment(ref attempts);
+            c.Start();
+            Assert.True(RelayHost.Wait(() => attempts > 0));
+            Thread.Sleep(500);   // the relay is gone: the next attempt comes after 1 s
+            c.Stop();
+            Assert.Equal(1, attempts);
+        }
+
+        [Fact]
         public void DiagnosticEventReachesTheRelay()
         {
             using (var relay = new RelayHost())
