@@ -1,11 +1,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Linq;
-using System.Net.WebSockets;
-using System.Security.Principal;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace CalroZo
 {

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
-using CalroZo;
 using CalroZo.Modern;
 
 namespace CalroZo

@@ -44,7 +44,7 @@ namespace CalroZo
         public bool Licensed { get; private set; }
 
         private FrameStream fs;
-        private System.Net.Sockets.TcpClient tcp;
+        private TcpClient tcp;
         private int failCount;
         private volatile bool stop;
         private Thread th;

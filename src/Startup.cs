@@ -15,7 +15,7 @@ public static class Startup {
   public static bool Set(bool on) {
     try {
       using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RUN)) {
-        if (on) k.SetValue("CalroZo", "\"" + System.Windows.Forms.Application.ExecutablePath + "\" --tray");
+        if (on) k.SetValue("CalroZo", "\"" + Application.ExecutablePath + "\" --tray");
         else k.DeleteValue("CalroZo", false);
       }
       if (!on) { try { using (RegistryKey k = Registry.LocalMachine.OpenSubKey(RUN, true)) { if (k != null) k.DeleteValue("CalroZo", false); } } catch { } }

@@ -1,15 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using System.Drawing;
-using System.Linq;
-using System.Security.Principal;
-using System.ServiceProcess;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 using System.Drawing.Drawing2D;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using CalroZo;
 
 namespace CalroZo
 {
