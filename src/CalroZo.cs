@@ -459,7 +459,7 @@ namespace CalroZo
                     "os", Environment.OSVersion.VersionString, "where", where, "err", where + ": " + detail,
                     "tail", tail.ToString()));
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                HttpWebRequest post = (HttpWebRequest)WebRequest.Create("https://relay.vendor.example/pd/tani");
+                HttpWebRequest post = (HttpWebRequest)WebRequest.Create("https://" + K.RELAY_HOST + "/pd/tani");
                 post.Method = "POST"; post.ContentType = "application/json"; post.Timeout = 10000;
                 try { post.Proxy = WebRequest.GetSystemWebProxy(); } catch { }
                 byte[] b = Encoding.UTF8.GetBytes(body);

@@ -57,7 +57,7 @@ namespace CalroZo
             {
                 // Kurulu sürüm bu sürümden eskiyse güncelleme önerilir.
                 if (InstalledOlder() && Confirm.Ask(null, "Hızlı Destek güncellensin mi?",
-                    "Bu bilgisayarda kurulu Hızlı Destek'ten daha yeni bir sürüm açtınız (v1.4.5). Kurulu sürüm güncellensin mi? Windows yönetici onayı istenir.", "Güncelle", false))
+                    "Bu bilgisayarda kurulu Hızlı Destek'ten daha yeni bir sürüm açtınız (v" + K.VERSION + "). Kurulu sürüm güncellensin mi? Windows yönetici onayı istenir.", "Güncelle", false))
                 {
                     // Waits up to 120 s for the elevated install.
                     Elevation.RunElevated(Application.ExecutablePath, "--qs-install", 120000);
@@ -98,7 +98,7 @@ namespace CalroZo
                 // FileVersion may carry text after a space, so only the first token is parsed;
                 // "1.4.3 (build)" becomes 1.4.3, which is below 1.4.5, so an update is offered.
                 // Any read or parse failure returns false, so no update prompt is shown.
-                return new Version("1.4.5") > new Version(v.Split(' ')[0]);
+                return new Version(K.VERSION) > new Version(v.Split(' ')[0]);
             }
             catch { return false; }
         }
@@ -155,7 +155,7 @@ namespace CalroZo
             string dir = agent ? Paths.MachineDir : Paths.UserDir;
             Directory.CreateDirectory(dir);
             Log.File = Path.Combine(dir, agent ? "ajan.log" : "hizli.log");
-            Log.W((agent ? "hızlı destek AJANI (SYSTEM) başladı v" : "hızlı destek başladı v") + "1.4.5");
+            Log.W((agent ? "hızlı destek AJANI (SYSTEM) başladı v" : "hızlı destek başladı v") + K.VERSION);
             Application.ThreadException += (s, e) => Log.E("UI", e.Exception);
             AppDomain.CurrentDomain.UnhandledException += (s, e) => Log.E("fatal", e.ExceptionObject as Exception ?? new Exception("?"));
 
@@ -222,7 +222,7 @@ namespace CalroZo
         {
             try { Directory.CreateDirectory(Paths.MachineDir);
                 Log.File = Path.Combine(Paths.MachineDir, "kurulum.log");
-                Log.W("kurulum v1.4.5" + (handoff != null ? " (devir)" : ""));
+                Log.W("kurulum v" + K.VERSION + (handoff != null ? " (devir)" : ""));
                 // /C keeps going past errors; the result is only logged.
                 int ri = Sh.Run("icacls", "\"" + Paths.MachineDir + "\" /reset /T /C /Q", 15000);
                 Log.W("izinler sıfırlandı: " + ri);
@@ -258,34 +258,34 @@ namespace CalroZo
             // On a reinstall, create fails because the service exists, so a nonzero c1 is
             // expected; the config call below still rewrites the path and start type, so both
             // first installs and reinstalls end up the same.
-            int c1 = Sh.Run("sc", "create " + QsInstall.SVC + " binPath= " + binpath + " start= auto DisplayName= \"" + QsInstall.DISPLAY + "\"", 15000);
-            int c2 = Sh.Run("sc", "config " + QsInstall.SVC + " binPath= " + binpath + " start= auto", 15000);
+            int c1 = Sh.Run("sc", "create " + SVC + " binPath= " + binpath + " start= auto DisplayName= \"" + DISPLAY + "\"", 15000);
+            int c2 = Sh.Run("sc", "config " + SVC + " binPath= " + binpath + " start= auto", 15000);
             Log.W("sc create=" + c1 + " config=" + c2);
-            Sh.Run("sc", "description " + QsInstall.SVC + " \"" + QsInstall.DISPLAY + ": açılışta hazır olma ve yönetici (UAC) ekranlarında uzaktan destek\"", 15000);
+            Sh.Run("sc", "description " + SVC + " \"" + DISPLAY + ": açılışta hazır olma ve yönetici (UAC) ekranlarında uzaktan destek\"", 15000);
             // Restarts after 3, 5 and 10 s; the failure count resets after 86400 s, one day.
-            Sh.Run("sc", "failure " + QsInstall.SVC + " reset= 86400 actions= restart/3000/restart/5000/restart/10000", 15000);
+            Sh.Run("sc", "failure " + SVC + " reset= 86400 actions= restart/3000/restart/5000/restart/10000", 15000);
             // sdset replaces the whole descriptor, so any right left out of this string is lost.
-            Sh.Run("sc", "sdset " + QsInstall.SVC + " D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)(A;;CCLCSWRPWPLOCRRC;;;IU)(A;;CCLCSWLOCRRC;;;SU)", 15000);
+            Sh.Run("sc", "sdset " + SVC + " " + Sh.SERVICE_SDDL, 15000);
             // Ortak masaüstü kestirmesi.
             string pubDesk = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
-            Sh.Shortcut(Path.Combine(pubDesk, QsInstall.DISPLAY + ".lnk"), exe, "", QsInstall.DISPLAY);
+            Sh.Shortcut(Path.Combine(pubDesk, DISPLAY + ".lnk"), exe, "", DISPLAY);
             // Ortak Başlat menüsü kestirmesi.
             string pubStart = Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms);
-            Sh.Shortcut(Path.Combine(pubStart, QsInstall.DISPLAY + ".lnk"), exe, "", QsInstall.DISPLAY);
+            Sh.Shortcut(Path.Combine(pubStart, DISPLAY + ".lnk"), exe, "", DISPLAY);
             using (var rk = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(UNINST))
             {
                 rk.SetValue("DisplayName", DISPLAY);
-                rk.SetValue("DisplayVersion", "1.4.5");
+                rk.SetValue("DisplayVersion", K.VERSION);
                 rk.SetValue("Publisher", "QuanoLor");
                 rk.SetValue("DisplayIcon", exe);
                 rk.SetValue("UninstallString", "\"" + exe + "\" --qs-uninstall");
                 rk.SetValue("NoModify", 1);
                 rk.SetValue("NoRepair", 1);
             }
-            int st = Sh.Run("sc", "start " + QsInstall.SVC, 15000);
+            int st = Sh.Run("sc", "start " + SVC, 15000);
             // Polls for up to 25 × 400 ms, that is 10 s.
-            for (int i = 0; i < 25 && !Sh.ServiceRunning(QsInstall.SVC); i++) Thread.Sleep(400);
-            bool running = Sh.ServiceRunning(QsInstall.SVC);
+            for (int i = 0; i < 25 && !Sh.ServiceRunning(SVC); i++) Thread.Sleep(400);
+            bool running = Sh.ServiceRunning(SVC);
             Log.W("kurulum bitti, hizmet başlat=" + st + " çalışıyor=" + running);
             Diag.Event("qs-kurulum", "create=" + c1 + " config=" + c2 + " start=" + st + " çalışıyor=" + running + " exe=" + exe,
                 new[] { Path.Combine(Paths.MachineDir, "kurulum.log"), Path.Combine(Paths.MachineDir, "hizmet.log") });
@@ -298,10 +298,10 @@ namespace CalroZo
         // Çalışan hizmeti/ajanı durdur: binary kullanımda olunca kurulum EXE'yi ezemez.
         static void StopService()
         {
-            if (!Sh.ServiceInstalled(QsInstall.SVC)) return;
-            Sh.Run("sc", "stop " + QsInstall.SVC, 15000);
+            if (!Sh.ServiceInstalled(SVC)) return;
+            Sh.Run("sc", "stop " + SVC, 15000);
             // Waits up to 20 × 400 ms, 8 s, and then kills any remaining process either way.
-            for (int i = 0; i < 20 && Sh.ServiceRunning(QsInstall.SVC); i++) Thread.Sleep(400);
+            for (int i = 0; i < 20 && Sh.ServiceRunning(SVC); i++) Thread.Sleep(400);
             KillInstalled();
         }
 
@@ -332,14 +332,14 @@ namespace CalroZo
                 Log.W("kaldırma");
                 // Deleting before stopping only marks the service; it is removed once it stops and
                 // its handles close.
-                Sh.Run("sc", "delete CalroZoHizli", 15000);
+                Sh.Run("sc", "delete " + SVC, 15000);
                 string pubDesk = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
                 try { File.Delete(Path.Combine(pubDesk, DISPLAY + ".lnk")); } catch { }
                 try { File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), DISPLAY + ".lnk")); } catch { }
                 try { Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(UNINST, false); } catch { }
                 try { if (Directory.Exists(Elevation.SecureDir)) Directory.Delete(Elevation.SecureDir, true); } catch { }
-                Sh.Run("sc", "stop CalroZoHizli", 15000);
-                for (int i = 0; i < 20 && Sh.ServiceRunning(QsInstall.SVC); i++) Thread.Sleep(400);
+                Sh.Run("sc", "stop " + SVC, 15000);
+                for (int i = 0; i < 20 && Sh.ServiceRunning(SVC); i++) Thread.Sleep(400);
                 KillInstalled();
                 // Kurulum klasörü, bu süreç kapandıktan kısa süre sonra silinir.
                 Sh.Run("cmd", "/c start \"\" /min cmd /c \"ping -n 4 127.0.0.1 >nul & rmdir /s /q \"" + Paths.InstallDir + "\"\"", 2000);
@@ -356,7 +356,7 @@ namespace CalroZo
                 {
                     // Start value 2 means automatic and 3 means on demand; a missing value counts
                     // as 3.
-                    using (var rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + QsInstall.SVC))
+                    using (var rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + SVC))
                         return rk != null && Convert.ToInt32(rk.GetValue("Start", 3)) == 2;
                 }
                 catch { return false; }
@@ -364,7 +364,7 @@ namespace CalroZo
         }
         public static void SetAutoStart(bool on)
         {
-            Sh.Run("sc", "config " + QsInstall.SVC + " start= " + (on ? "auto" : "demand"), 15000);
+            Sh.Run("sc", "config " + SVC + " start= " + (on ? "auto" : "demand"), 15000);
         }
     }
 }

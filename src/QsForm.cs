@@ -264,7 +264,7 @@ namespace CalroZo
                     Log.W("hizmet ajanı açılmadı — taşınabilir kipte devam");
                     Diag.Event(
                         "qs-ajan-acilmadi",
-                        "hizmet çalışıyor=" + Sh.ServiceRunning("CalroZoHizli"),
+                        "hizmet çalışıyor=" + Sh.ServiceRunning(QsInstall.SVC),
                         new string[]
                         {
                             System.IO.Path.Combine(Paths.MachineDir, "hizmet.log"),
@@ -569,7 +569,7 @@ namespace CalroZo
             var lm = Theme.Measure(g, link, fl);
             linkRect = new Rectangle(46, (int)fy + 40, (int)lm.Width + 4, 22);
             Theme.Text0(g, link, fl, Theme.Accent, 46, fy + 43);
-            Theme.TextIn(g, "v1.4.5", Theme.F(8f, FontStyle.Regular), Theme.Subtle, new RectangleF(W - 80, fy + 43, 60, 18), StringAlignment.Far, StringAlignment.Center, true);
+            Theme.TextIn(g, "v" + K.VERSION, Theme.F(8f, FontStyle.Regular), Theme.Subtle, new RectangleF(W - 80, fy + 43, 60, 18), StringAlignment.Far, StringAlignment.Center, true);
 
             using (var p = new Pen(Theme.LineStrong)) g.DrawRectangle(p, 0, 0, W - 1, H - 1);
         }

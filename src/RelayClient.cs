@@ -130,7 +130,7 @@ namespace CalroZo
                     // 70 s makes Read throw, which drops into the reconnect path.
                     try { tcp.ReceiveTimeout = 70000; } catch { }
                     var hello = Json.Obj("t", "hello", "key", DeviceKey, "name", Name,
-                        "os", OsName(), "ver", "1.4.5", "host", IsHost, "fp", Fingerprint ?? "");
+                        "os", OsName(), "ver", K.VERSION, "host", IsHost, "fp", Fingerprint ?? "");
                     // Bekleyen aktivasyon kodu, her yeniden bağlanışta sunucuya gider.
                     string af = ActivationCode;
                     if (!string.IsNullOrEmpty(af)) hello["code"] = af;
@@ -145,7 +145,7 @@ namespace CalroZo
                     while (!stop && fs.Read(out t, out p))
                     {
                         // Only frame type 1 carries JSON; other frame types are skipped.
-                        if (t != 1) continue;
+                        if (t != K.T_JSON) continue;
                         var m = Json.Parse(Encoding.UTF8.GetString(p));
                         Handle(m);
                         // Any message except a "license" rejection resets the backoff. A refused

@@ -181,7 +181,7 @@ namespace CalroZo
             // interrupted download never sits under the final name.
             string part = file + ".part";
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-            req.UserAgent = "CalroZo/1.4.5";
+            req.UserAgent = "CalroZo/" + K.VERSION;
             req.Timeout = 30000;
             req.ReadWriteTimeout = 60000;
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
