@@ -171,7 +171,7 @@ namespace CalroZo
                 byte t; byte[] d;
                 // The first frame must be a type-1 JSON hello. On a reconnect, a bad or missing
                 // frame ends only this attempt and raises no Denied.
-                if (!cur.Read(out t, out d) || t != 1) { if (again) return Run.Ended; Fire(Denied, "protocol"); return Run.Denied; }
+                if (!cur.Read(out t, out d) || t != K.T_JSON) { if (again) return Run.Ended; Fire(Denied, "protocol"); return Run.Denied; }
                 Dictionary<string, object> hello = Json.Parse(Encoding.UTF8.GetString(d));
                 if (Json.Str(hello, "t", null) != "hello") { Fire(Denied, "protocol"); return Run.Denied; }
                 HostOs = Json.Str(hello, "os", "") ?? "";
@@ -205,7 +205,7 @@ namespace CalroZo
                     {
                         byte[] salt = Crypto.FromHex(Json.Str(hello, "salt", null));
                         // 20000 iterations are used when the hello carries no count.
-                        int iter = (int)Json.Lng(hello, "iter", 20000);
+                        int iter = (int)Json.Lng(hello, "iter", K.PBKDF2_ITER);
                         byte[] nonce = Crypto.FromHex(Json.Str(hello, "nonce", null));
                         byte[] key = Crypto.Derive(pwd, salt, iter);
                         // Only this MAC over the agent's nonce is sent; the password itself is not
@@ -218,7 +218,7 @@ namespace CalroZo
                         cur.WriteJson(AuthMsg(Json.Obj("t", "auth", "mode", "consent", "want", wantControl ? "control" : "view")));
                     }
                 }
-                if (!cur.Read(out t, out d) || t != 1) { if (again) return Run.Ended; Fire(Denied, "closed"); return Run.Denied; }
+                if (!cur.Read(out t, out d) || t != K.T_JSON) { if (again) return Run.Ended; Fire(Denied, "closed"); return Run.Denied; }
                 Dictionary<string, object> resp = Json.Parse(Encoding.UTF8.GetString(d));
                 if (Json.Str(resp, "t", null) == "denied")
                 {
@@ -251,19 +251,19 @@ namespace CalroZo
                 // other type is skipped.
                 while (running && cur.Read(out t, out d))
                 {
-                    if (t == 2)          // resim dilimi
+                    if (t == K.T_VIDEO)          // resim dilimi
                     {
                         ApplyTile(d);
                     }
-                    else if (t == 6)     // sıkıştırılmış ham dilim
+                    else if (t == K.T_VIDEOZ)     // sıkıştırılmış ham dilim
                     {
                         ApplyTileZ(d);
                     }
-                    else if (t == 1)     // JSON
+                    else if (t == K.T_JSON)     // JSON
                     {
                         HandleJson(Json.Parse(Encoding.UTF8.GetString(d)));
                     }
-                    else if (t == 5)     // dosya parçası
+                    else if (t == K.T_FILE)     // dosya parçası
                     {
                         if (!Fm.Chunk(d)) WriteIncoming(d);  // FM'e ait değilse eski dosya aktarımı
                     }
@@ -431,7 +431,7 @@ namespace CalroZo
         /// Input is dropped unless the agent granted control; a write failure is ignored because
         /// the read loop detects the drop.
         /// </summary>
-        public void SendInput(byte[] ev) { if (ControlGranted) try { fs.Write(4, ev); } catch { } }
+        public void SendInput(byte[] ev) { if (ControlGranted) try { fs.Write(K.T_INPUT, ev); } catch { } }
         public void SendChat(string text) { SendChat(text, false); }
         /// <summary>leave: kullanıcının oturumdan bilerek ayrıldığı bilgisi sohbet mesajıyla gider.</summary>
         public void SendChat(string text, bool leave)
@@ -463,7 +463,7 @@ namespace CalroZo
                         byte[] buf = new byte[256 * 1024]; int n;
                         // Sending stops as soon as running goes false.
                         while (running && (n = src.Read(buf, 0, buf.Length)) > 0)
-                            fs.Write(5, Proto.FileChunk(id, buf, 0, n));
+                            fs.Write(K.T_FILE, Proto.FileChunk(id, buf, 0, n));
                     }
                     fs.WriteJson(Json.Obj("t", "file_end", "id", (long)id));
                     if (onDone != null) onDone(fi.Name);
