@@ -77,8 +77,8 @@ namespace CalroZo
                         if (eq < 3) continue;
                         string key = line.Substring(2, eq - 2);
                         string val = line.Substring(eq + 1);
-                        if (key == "ua_iter") machine.C.Set(key, (object)long.Parse(val));
-                        else if (key == "allow_control" || key == "ask_each") machine.C.Set(key, (object)(val == "True" || val == "true"));
+                        if (key == "ua_iter") machine.C.Set(key, long.Parse(val));
+                        else if (key == "allow_control" || key == "ask_each") machine.C.Set(key, val == "True" || val == "true");
                         else if (key == "device_key") { if (val.Length == 64) machine.C.Set(key, val); }
                         else machine.C.Set(key, val);
                     }
@@ -87,7 +87,7 @@ namespace CalroZo
                         tokens.Add(line.Substring(2));
                     }
                 }
-                machine.C.Set("migrated", (object)true);
+                machine.C.Set("migrated", true);
                 machine.C.Save();
                 PrepareSecureDir();
                 File.WriteAllLines(TokenFile, tokens.ToArray());

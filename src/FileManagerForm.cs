@@ -57,7 +57,7 @@ namespace CalroZo
 
             // Alt durum bandı — ilerleme ve İptal.
             foot = new Panel { Dock = DockStyle.Bottom, Height = 70, BackColor = Theme.Card };
-            foot.Paint += new PaintEventHandler(PaintFoot);
+            foot.Paint += PaintFoot;
             cancel = new Btn("İptal", BtnKind.Secondary, "close") { Size = new Size(110, 40), Visible = false, Anchor = AnchorStyles.Top | AnchorStyles.Right };
             cancel.Click += delegate
             {
@@ -75,10 +75,10 @@ namespace CalroZo
                 new System.Threading.Thread(delegate() { string p; string er; List<FsItem> it = FsUtil.List(path, out p, out er); cb(p, it, er); }) { IsBackground = true }.Start();
             };
             right.Lister = delegate(string path, Action<string, List<FsItem>, string> cb) { vs.Fm.List(path, cb); };
-            left.SelectionChanged += new Action(SyncButtons);
-            right.SelectionChanged += new Action(SyncButtons);
-            left.Navigated += new Action(SyncButtons);
-            right.Navigated += new Action(SyncButtons);
+            left.SelectionChanged += SyncButtons;
+            right.SelectionChanged += SyncButtons;
+            left.Navigated += SyncButtons;
+            right.Navigated += SyncButtons;
 
             mid = new Panel { Width = 92, Dock = DockStyle.Left, BackColor = Theme.Bg };
             toRight = new Btn("Aktar", BtnKind.Primary, "right") { Size = new Size(76, 64), Font = Theme.S(9f) };

@@ -21,7 +21,7 @@ namespace CalroZo
             {
                 Multiline = true,
                 ReadOnly = true,
-                BorderStyle = System.Windows.Forms.BorderStyle.None,
+                BorderStyle = BorderStyle.None,
                 Text = (text ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n"),
                 Font = Theme.F(11.5f),
                 BackColor = Theme.Field,

@@ -37,7 +37,6 @@ namespace CalroZo
             close = new WinBtn("close", true) { Location = new Point(width - 50, 10) };
             close.Click += delegate { DialogResult = DialogResult.Cancel; Close(); };
             Controls.Add(close);
-            MouseDown += delegate(object s, MouseEventArgs e) { };
             MakeDraggable(this);
             KeyDown += delegate(object s, KeyEventArgs e)
             {

@@ -226,7 +226,7 @@ namespace CalroZo
                 // /C keeps going past errors; the result is only logged.
                 int ri = Sh.Run("icacls", "\"" + Paths.MachineDir + "\" /reset /T /C /Q", 15000);
                 Log.W("izinler sıfırlandı: " + ri);
-                try { var b = Path.Combine(Paths.MachineDir, "makine.json"); foreach (var t in new[] { b + ".tmp" }) { try { if (File.Exists(t)) File.Delete(t); } catch { } }
+                try { var t = Path.Combine(Paths.MachineDir, "makine.json") + ".tmp"; try { if (File.Exists(t)) File.Delete(t); } catch { }
                     Settings.Machine().C.Save(); }
                 catch (Exception e) { Log.E("makine ayarı", e); }
             StopService();

@@ -390,8 +390,8 @@ namespace CalroZo
                     // LockBits throws for a rectangle outside the bitmap, and a tile may still be
                     // sized for the old screen.
                     if (f == null || x + w > f.Width || y + h > f.Height) return;   // ekran ölçüsü değişmiş
-                    System.Drawing.Imaging.BitmapData bd = f.LockBits(new Rectangle(x, y, w, h),
-                        System.Drawing.Imaging.ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+                    BitmapData bd = f.LockBits(new Rectangle(x, y, w, h),
+                        ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
                     // The finally unlocks the bitmap even when decoding throws.
                     try { ScreenGrabber.DecodeZ(d, 8, d.Length - 8, w, h, bd.Scan0, bd.Stride); }
                     finally { f.UnlockBits(bd); }
