@@ -139,13 +139,13 @@ namespace CalroZo
             var h = relay.FirmLogoHash;
             if (h != logoHash)
             {
-                var bytes = relay.LogoPath;
-                if (bytes != null || string.IsNullOrEmpty(h))
+                var path = relay.LogoPath;
+                if (path != null || string.IsNullOrEmpty(h))
                 {
                     var old = logo; logo = null;
                     logoHash = string.IsNullOrEmpty(h) ? null : h;
-                    if (bytes != null)
-                        try { using (var ms = new System.IO.MemoryStream(System.IO.File.ReadAllBytes(bytes))) using (var img = Image.FromStream(ms)) logo = new Bitmap(img); }
+                    if (path != null)
+                        try { using (var ms = new System.IO.MemoryStream(System.IO.File.ReadAllBytes(path))) using (var img = Image.FromStream(ms)) logo = new Bitmap(img); }
                         catch (Exception ex) { Log.E("", ex); }
                     if (old != null) old.Dispose();
                 }
@@ -506,8 +506,8 @@ namespace CalroZo
             Theme.TextIn(g, code, Theme.Mono(25f, FontStyle.Bold), string.IsNullOrEmpty(relay.Id) ? Theme.Subtle : Theme.Text,
                 new RectangleF(CARD.X + 18, CARD.Y + 36, CARD.Width - 36, 50), StringAlignment.Near, StringAlignment.Center);
             string status; Color sc, sf;
-            int sc2; lock (sessions) sc2 = sessions.Count;
-            if (sc2 > 0) { status = (sessionWho ?? "Uzman") + " bağlı"; sc = Theme.AccentDark; sf = Theme.AccentSoft; }
+            int sessionCount; lock (sessions) sessionCount = sessions.Count;
+            if (sessionCount > 0) { status = (sessionWho ?? "Uzman") + " bağlı"; sc = Theme.AccentDark; sf = Theme.AccentSoft; }
             else if (relay.Online) { status = "Hazır · bağlantı bekleniyor"; sc = Theme.Online; sf = Theme.OnlineSoft; }
             else if (!string.IsNullOrEmpty(relay.LastError)) { status = "Bağlanılamadı · deneniyor"; sc = Theme.Danger; sf = Theme.DangerSoft; }
             else { status = "Bağlanıyor…"; sc = Theme.Warn; sf = Theme.WarnSoft; }
@@ -523,14 +523,14 @@ namespace CalroZo
             // Yönetici kartı
             Theme.FillRound(g, ADMIN, 14, Theme.Card);
             Theme.StrokeRound(g, ADMIN, 14, Theme.Line);
-            bool yar = Admin;
+            bool admin = Admin;
             var la = new RectangleF(ADMIN.X + 14, ADMIN.Y + 14, 34, 34);
-            Theme.FillRound(g, la, 10, yar ? Theme.OnlineSoft : Theme.WarnSoft);
-            Icons.Draw(g, "shield", new RectangleF(la.X + 7, la.Y + 7, 20, 20), yar ? Theme.Online : Theme.Warn, 1.9f);
+            Theme.FillRound(g, la, 10, admin ? Theme.OnlineSoft : Theme.WarnSoft);
+            Icons.Draw(g, "shield", new RectangleF(la.X + 7, la.Y + 7, 20, 20), admin ? Theme.Online : Theme.Warn, 1.9f);
             float actw = ADMIN.Width - 62 - (btnAdmin.Visible ? 140 : 14);
-            Theme.TextIn(g, yar ? "Yönetici izinleri etkin" : (elevating ? "Yönetici onayı bekleniyor…" : "Yönetici izinleri kapalı"),
+            Theme.TextIn(g, admin ? "Yönetici izinleri etkin" : (elevating ? "Yönetici onayı bekleniyor…" : "Yönetici izinleri kapalı"),
                 Theme.S(9.8f), Theme.Text, new RectangleF(ADMIN.X + 58, ADMIN.Y + 10, actw, 22), StringAlignment.Near, StringAlignment.Center, true);
-            Theme.TextIn(g, yar ? (agent ? (QsInstall.AutoStart ? "Bilgisayar açılınca hazır · UAC ekranları yönetilebilir" : "UAC ekranları ve kurulumlar yönetilebilir") : "UAC ekranları ve kurulumlar yönetilebilir") : "Kurulum ve onay ekranları uzaktan yönetilemez",
+            Theme.TextIn(g, admin ? (agent ? (QsInstall.AutoStart ? "Bilgisayar açılınca hazır · UAC ekranları yönetilebilir" : "UAC ekranları ve kurulumlar yönetilebilir") : "UAC ekranları ve kurulumlar yönetilebilir") : "Kurulum ve onay ekranları uzaktan yönetilemez",
                 Theme.F(8.6f, FontStyle.Regular), Theme.Muted, new RectangleF(ADMIN.X + 58, ADMIN.Y + 31, actw, 20), StringAlignment.Near, StringAlignment.Center, true);
 
             // ---- Destek talebi kartı ----

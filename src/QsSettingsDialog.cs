@@ -38,7 +38,7 @@ namespace CalroZo
             bPwOff.Click += delegate
             {
                 try { cfg.SetUnattended(null); } catch (Exception ex) { Log.E("parola", ex); }
-                Refresh2();
+                SyncPwUi();
             };
             Controls.Add(bPw); Controls.Add(bPwOff);
 
@@ -72,7 +72,7 @@ namespace CalroZo
             Btn ok = new Btn("Kapat", BtnKind.Primary);
             ok.Click += delegate { DialogResult = DialogResult.OK; Close(); };
             Buttons(ok);
-            Refresh2(); SyncFirmUi();
+            SyncPwUi(); SyncFirmUi();
         }
 
         private void SyncFirmUi()
@@ -129,9 +129,9 @@ namespace CalroZo
             }
             // Also runs after a failed save, so the buttons show the stored state; cancelling
             // returns before this.
-            Refresh2();
+            SyncPwUi();
         }
-        private void Refresh2() { bPw.Text = cfg.UnattendedEnabled ? "Parolayı değiştir" : "Parola belirle"; bPwOff.Visible = cfg.UnattendedEnabled; Invalidate(); }
+        private void SyncPwUi() { bPw.Text = cfg.UnattendedEnabled ? "Parolayı değiştir" : "Parola belirle"; bPwOff.Visible = cfg.UnattendedEnabled; Invalidate(); }
 
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -153,12 +153,12 @@ namespace CalroZo
             // Once locked, the verified company panel replaces any message line.
             if (firmLocked)
             {
-                var buz = new RectangleF(28, 304, w - 132, 46);
-                Theme.FillRound(g, buz, 12, Theme.OnlineSoft);
-                Theme.StrokeRound(g, buz, 12, Theme.Mix(Theme.Online, Color.White, 0.6f), 1f);
-                Icons.Draw(g, "check", new RectangleF(buz.X + 14, buz.Y + 13, 20, 20), Theme.Online, 2.2f);
-                Theme.TextIn(g, relay.FirmName ?? "", Theme.S(10.5f), Theme.Text, new RectangleF(buz.X + 44, buz.Y + 4, buz.Width - 54, 22), StringAlignment.Near, StringAlignment.Center, true);
-                Theme.TextIn(g, "Firma kodu " + FmtFirm(relay.FirmActiveCode), Theme.F(8.6f), Theme.Muted, new RectangleF(buz.X + 44, buz.Y + 24, buz.Width - 54, 18), StringAlignment.Near, StringAlignment.Center, true);
+                var firmBox = new RectangleF(28, 304, w - 132, 46);
+                Theme.FillRound(g, firmBox, 12, Theme.OnlineSoft);
+                Theme.StrokeRound(g, firmBox, 12, Theme.Mix(Theme.Online, Color.White, 0.6f), 1f);
+                Icons.Draw(g, "check", new RectangleF(firmBox.X + 14, firmBox.Y + 13, 20, 20), Theme.Online, 2.2f);
+                Theme.TextIn(g, relay.FirmName ?? "", Theme.S(10.5f), Theme.Text, new RectangleF(firmBox.X + 44, firmBox.Y + 4, firmBox.Width - 54, 22), StringAlignment.Near, StringAlignment.Center, true);
+                Theme.TextIn(g, "Firma kodu " + FmtFirm(relay.FirmActiveCode), Theme.F(8.6f), Theme.Muted, new RectangleF(firmBox.X + 44, firmBox.Y + 24, firmBox.Width - 54, 18), StringAlignment.Near, StringAlignment.Center, true);
             }
             else if (!string.IsNullOrEmpty(firmMsg))
                 Theme.TextIn(g, firmMsg, Theme.S(9), firmBad ? Theme.Danger : (waitingFirm ? Theme.Muted : Theme.Online), new RectangleF(28, 354, w, 20), StringAlignment.Near, StringAlignment.Center, true);
